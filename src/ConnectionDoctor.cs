@@ -80,7 +80,7 @@ namespace Teltalor
                 int code = Engine.Run(
                     "lsjson \":webdav,url='" + server.Replace("'", "").Replace("\"", "") + "':\" --max-depth 1"
                     + " --low-level-retries 1 --retries 1 --timeout 20s --contimeout 10s",
-                    45000, 0, out output);
+                    45000, 0, out output, null);
                 string text = output ?? "";
                 // An exit code of zero or any authentication refusal counts as an answer; the
                 // refusal shows the server is there even though the key was turned away.
