@@ -24,7 +24,7 @@ namespace Teltalor
 		public string ClientId;
 		public Func<string, Stream> OpenLocal;
 		public int Requests;
-		public bool LoginRefused;
+		public bool LoginRefused { get; set; }
 		static readonly object gate = new object();
 		static bool prepared;
 		/// <summary>

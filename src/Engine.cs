@@ -765,6 +765,9 @@ namespace Teltalor
             return string.Join("/", kept.ToArray());
         }
 
+        // The core built-in exclusions (rclone filter patterns); OdNames.Skipped reads the same list.
+        internal static readonly string[] NeverSynced = { "~$*", "*.tmp", ".~lock.*", "*.crdownload", "desktop.ini", "Thumbs.db", ".DS_Store" };
+
         /// <summary>
         /// Write the filter file rclone uses. Kept as a real method so it can be
         /// regenerated whenever the set of folders changes.
@@ -783,13 +786,7 @@ namespace Teltalor
                 {
                     // No base file shipped: fall back to the core built-in exclusions.
                     lines.Add("# Teltalor Pro Cloud Drive - files that never sync");
-                    lines.Add("- ~$*");
-                    lines.Add("- *.tmp");
-                    lines.Add("- .~lock.*");
-                    lines.Add("- *.crdownload");
-                    lines.Add("- desktop.ini");
-                    lines.Add("- Thumbs.db");
-                    lines.Add("- .DS_Store");
+                    foreach (string rule in NeverSynced) lines.Add("- " + rule);
                 }
 
                 // One exclusion per folder the person has unticked.

@@ -46,7 +46,6 @@ namespace Teltalor
         // True when the Teltalor folder IS a cloud folder right now.
         public static bool RootIsCloudFolder()
         {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
             string root = Folder();
             if (string.IsNullOrEmpty(root)) return false;
             Cf.Look look = Cf.LookAt(root.TrimEnd('\\'));
@@ -97,7 +96,7 @@ namespace Teltalor
                 string root = Folder();
                 if (string.IsNullOrEmpty(root)) return "the Teltalor folder is not set";
                 DriveInfo di = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(root)));
-                if (!string.Equals(di.DriveFormat, "NTFS", StringComparison.OrdinalIgnoreCase))
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT && !string.Equals(di.DriveFormat, "NTFS", StringComparison.OrdinalIgnoreCase))
                     return "the Teltalor folder is on a disk that is not NTFS (" + di.DriveFormat + ")";
             }
             catch (Exception) { return "the disk the Teltalor folder is on could not be looked at"; }
@@ -545,7 +544,7 @@ namespace Teltalor
                 string full = fullPath.TrimEnd('\\');
                 // Only paths strictly inside the root are handled. The prefix includes the
                 // separator, so "C:\\Fen2" is not mistaken for being inside "C:\\Fen".
-                if (full.Length <= root.Length + 1 || !full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)) return;
+                if (full.Length <= root.Length + 1 || !full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return;
                 string rel = full.Substring(root.Length + 1).Replace('\\', '/');
                 // The chain above must succeed first; otherwise the subtree is left as it is.
                 if (!CloudAllTheWay(root, rel, null)) return;
@@ -663,9 +662,9 @@ namespace Teltalor
 
         private static string Local(string root, string rel)
         {
-            // An empty rel means the root itself. Otherwise '/' is mapped to '\\' for the local
-            // path.
-            return rel.Length == 0 ? root : Path.Combine(root, rel.Replace('/', '\\'));
+            // An empty rel means the root itself. Otherwise '/' is mapped to the local separator
+            // for the local path.
+            return rel.Length == 0 ? root : Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar));
         }
 
         // A path relative to the Teltalor folder as the drive names it; null when it has an empty part.
