@@ -713,11 +713,16 @@ namespace Teltalor
 
             public void Stop() { _stop = true; }
 
+            // The folder is watched first, so the open cannot be heard uncounted.
             public void Expect(string full, int n)
             {
+                string dir = Path.GetDirectoryName(full);
+                bool watched;
+                lock (_dirs) watched = _wds.ContainsKey(dir);
+                if (!watched && n > 0) AddTree(dir);
                 lock (_dirs)
                 {
-                    if (!_wds.ContainsKey(Path.GetDirectoryName(full))) return;
+                    if (!_wds.ContainsKey(dir)) return;
                     int had;
                     _own.TryGetValue(full, out had);
                     if (had + n > 0) _own[full] = had + n; else _own.Remove(full);

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -18,12 +19,14 @@ namespace Teltalor.DriveServer
 
         private static readonly HashSet<string> Writes = new HashSet<string> { "PUT", "DELETE", "MKCOL", "MOVE", "PROPPATCH", "LOCK", "UNLOCK" };
 
-        // Not passed on: hop-by-hop headers, the login (rclone has none) and the headers
-        // HttpWebRequest sets itself.
+        // Not passed on: hop-by-hop headers, the login (rclone has none), the headers
+        // HttpWebRequest sets itself, and Accept-Encoding, so answers come back plain and their
+        // hrefs can be rewritten.
         private static readonly HashSet<string> Dropped = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "Host", "Connection", "Keep-Alive", "Proxy-Connection", "Proxy-Authorization", "Transfer-Encoding",
             "TE", "Trailer", "Upgrade", "Expect", "Content-Length", "Authorization", "Destination", "Date",
+            "Accept-Encoding",
         };
 
         // rest: the path below the user's root, still escaped, starting with "/". clientPrefix:
@@ -65,6 +68,12 @@ namespace Teltalor.DriveServer
             {
                 Drain(inReq);
                 Program.SendSabre(ctx, 403, "Sabre\\DAV\\Exception\\Forbidden", ViewOnlyWhy);
+                return;
+            }
+
+            if (method == "PATCH" && inReq.Headers["X-Recalculate-Hash"] != null)
+            {
+                Recalculate(ctx, userDir, Program.Segments(rest), inReq.Headers["X-Recalculate-Hash"]);
                 return;
             }
 
@@ -159,6 +168,36 @@ namespace Teltalor.DriveServer
                 if (resp.ContentLength >= 0) outResp.ContentLength64 = resp.ContentLength; else if (!head) outResp.SendChunked = true;
                 if (!head && status != 204 && status != 304) down.CopyTo(outResp.OutputStream, 81920);
             }
+        }
+
+        // After an upload rclone's nextcloud side asks the drive to work out the file's hash
+        // again (PATCH with X-Recalculate-Hash), which rclone serve does not know: the hash is
+        // given back in OC-Checksum, as the drive gives it.
+        private static void Recalculate(HttpListenerContext ctx, string userDir, List<string> segs, string type)
+        {
+            string file = userDir;
+            foreach (string s in segs) file = Path.Combine(file, s);
+            HashAlgorithm algorithm = null;
+            switch (type.Trim().ToLowerInvariant())
+            {
+                case "md5": algorithm = MD5.Create(); break;
+                case "sha1": algorithm = SHA1.Create(); break;
+                case "sha256": algorithm = SHA256.Create(); break;
+            }
+            if (algorithm == null || segs.Count == 0 || !File.Exists(file))
+            {
+                if (algorithm == null) Program.SendSabre(ctx, 400, "Sabre\\DAV\\Exception\\BadRequest", "No hash of that kind.");
+                else Program.SendSabre(ctx, 404, "Sabre\\DAV\\Exception\\NotFound", "No file at that path.");
+                return;
+            }
+            string hex;
+            using (algorithm)
+            using (FileStream fs = File.OpenRead(file))
+            {
+                hex = BitConverter.ToString(algorithm.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+            }
+            ctx.Response.AddHeader("OC-Checksum", type.Trim().ToUpperInvariant() + ":" + hex);
+            ctx.Response.StatusCode = 204;
         }
 
         // The part of a destination path below the client's prefix for the user's root,
