@@ -6,8 +6,9 @@
 //   mono DriveServer.exe --port 8080 --data <folder> --users <file>
 //                        [--updates <folder>] [--on-demand all|none|<login>,<login>...]
 //
-// The users file holds one `name:password` line per login (# starts a comment). It stops on
-// SIGTERM or Ctrl+C, or when its stdin is a pipe and that pipe closes.
+// The users file holds one `name:password` line per login (# starts a comment); each login's
+// files are in <data>/<login>/ (Tree.cs tells the shared folders' layout and the view-only
+// mark). It stops on SIGTERM or Ctrl+C, or when its stdin is a pipe and that pipe closes.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -248,7 +249,7 @@ namespace Teltalor.DriveServer
                     Proxy.Forward(ctx, login, rest, query, "/webdav/");
                     return;
                 }
-                if (segs.Count >= 3 && (segs[1] == "files" || segs[1] == "changes"))
+                if (segs.Count >= 3 && (segs[1] == "files" || segs[1] == "changes" || segs[1] == "uploads"))
                 {
                     if (!string.Equals(segs[2], login, StringComparison.OrdinalIgnoreCase))
                     {
@@ -256,6 +257,7 @@ namespace Teltalor.DriveServer
                         return;
                     }
                     if (segs[1] == "changes") { Changes.Answer(ctx, login, query); return; }
+                    if (segs[1] == "uploads") { Uploads.Handle(ctx, login, segs.GetRange(3, segs.Count - 3)); return; }
                     // The part after /dav/files/<user>, still escaped as it came.
                     int at = path.IndexOf('/', "/dav/files/".Length);
                     string rest = at >= 0 ? path.Substring(at) : "/";

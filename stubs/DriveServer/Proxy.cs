@@ -15,7 +15,7 @@ namespace Teltalor.DriveServer
 {
     internal static class Proxy
     {
-        private const string ViewOnlyWhy = "Teltalor access: this folder is view-only, so changes cannot be saved to the drive.";
+        public const string ViewOnlyWhy = "Teltalor access: this folder is view-only, so changes cannot be saved to the drive.";
 
         private static readonly HashSet<string> Writes = new HashSet<string> { "PUT", "DELETE", "MKCOL", "MOVE", "PROPPATCH", "LOCK", "UNLOCK" };
 
@@ -202,7 +202,7 @@ namespace Teltalor.DriveServer
 
         // The part of a destination path below the client's prefix for the user's root,
         // still escaped and starting with "/"; null when it is not below it.
-        private static string Below(string dpath, string clientPrefix)
+        public static string Below(string dpath, string clientPrefix)
         {
             List<string> want = Program.Segments(clientPrefix);
             string[] parts = dpath.Split('/');
@@ -238,7 +238,7 @@ namespace Teltalor.DriveServer
         }
 
         // Reads a refused request's body to its end, so the client can read the answer.
-        private static void Drain(HttpListenerRequest req)
+        public static void Drain(HttpListenerRequest req)
         {
             try
             {

@@ -79,7 +79,7 @@ namespace Teltalor.DriveServer
                 byte[] random = new byte[12];
                 using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) rng.GetBytes(random);
                 string token = BitConverter.ToString(random).Replace("-", "").ToLowerInvariant();
-                File.AppendAllText(LinksFile, token + "\t" + login + "\t" + rel + "\n", Encoding.UTF8);
+                File.AppendAllText(LinksFile, token + "\t" + login + "\t" + rel + "\n", new UTF8Encoding(false));
                 return token;
             }
         }
