@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
 using System.Windows.Forms;
 
@@ -48,13 +47,14 @@ namespace Teltalor
         /// <summary>The base icon with the badge for <paramref name="k"/>; the same instance every time.</summary>
         public static Icon For(GlyphKind k)
         {
-            Icon baseIcon = Base;
             lock (Badged)
             {
                 Icon icon;
                 if (!Badged.TryGetValue(k, out icon))
                 {
-                    icon = Make(baseIcon, k);
+                    // Drawn as TrayMotion draws a frame at rest (no turn, full size), so the last
+                    // frame of the pop and the resting badge that follows it are the same picture.
+                    icon = TrayMotion.Make(k, 0f, 1f);
                     Badged[k] = icon;
                 }
                 return icon;
@@ -71,44 +71,6 @@ namespace Teltalor
                 case GlyphKind.Waiting: return Glyphs.Amber;
                 case GlyphKind.Problem: return Glyphs.Red;
                 default: return Brand.Aqua;
-            }
-        }
-
-        /// <summary>
-        /// Drawn exactly as TrayMotion draws a frame at rest (no turn, full size), so the last frame
-        /// of the pop and the resting badge that follows it are the same picture.
-        /// </summary>
-        private static Icon Make(Icon from, GlyphKind kind)
-        {
-            Size small = SystemInformation.SmallIconSize;
-            int side = Math.Max(16, Math.Max(small.Width, small.Height));
-
-            using (var bmp = new Bitmap(side, side, System.Drawing.Imaging.PixelFormat.Format32bppArgb))
-            {
-                using (var g = Graphics.FromImage(bmp))
-                {
-                    g.Clear(Color.Transparent);
-                    g.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                    g.SmoothingMode = SmoothingMode.AntiAlias;
-
-                    using (Icon sized = new Icon(from, new Size(side, side)))
-                        g.DrawIcon(sized, new Rectangle(0, 0, side, side));
-
-                    float badge = side * 0.62f;
-                    float centre = side - side * 0.31f;
-                    var corner = new RectangleF(centre - badge / 2f, centre - badge / 2f, badge, badge);
-
-                    using (var halo = new SolidBrush(Brand.NavyDeep))
-                        g.FillEllipse(halo, corner.X - side * 0.04f, corner.Y - side * 0.04f,
-                            badge + side * 0.08f, badge + side * 0.08f);
-                    using (var disc = new SolidBrush(ColourFor(kind)))
-                        g.FillEllipse(disc, corner);
-
-                    var glyph = RectangleF.Inflate(corner, -badge * 0.16f, -badge * 0.16f);
-                    Glyphs.Draw(g, glyph, kind == GlyphKind.None ? GlyphKind.Done : kind,
-                        Brand.NavyDeep, kind == GlyphKind.Syncing ? 3.6f : 4.2f);
-                }
-                return Icon.FromHandle(bmp.GetHicon());
             }
         }
     }

@@ -82,7 +82,7 @@ namespace Teltalor
         /// corner. The badge's size follows the grow factor, so a pop grows
         /// the whole badge, not just its mark.
         /// </summary>
-        private static Icon Make(GlyphKind kind, float angle, float grow)
+        internal static Icon Make(GlyphKind kind, float angle, float grow)
         {
             Size small = SystemInformation.SmallIconSize;
             // Never below 16 pixels, even if the system reports a smaller icon size.
