@@ -80,6 +80,9 @@ namespace Teltalor
             // "Auto". A confirmed answer is reused for ever, so a normal start makes
             // no extra request at all.
             if (Settings.DavConfirmed) { _davDecision = 1; return true; }
+            // Before sign-in (the wizard obscures the password first) there is nothing to probe
+            // with: legacy for that call only, decided once the login is there.
+            if (string.IsNullOrEmpty(Settings.User) || string.IsNullOrEmpty(Settings.PassObscured)) return false;
 
             // Written before the probe, so a UseDav call made while the probe is still running,
             // including one reached through the password reveal that the probe starts, sees
@@ -1420,8 +1423,8 @@ namespace Teltalor
 
         private static bool Overlaps(string a, string b)
         {
-            string first = a.TrimEnd('\\') + "\\";
-            string second = b.TrimEnd('\\') + "\\";
+            string first = a.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string second = b.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return first.StartsWith(second, StringComparison.OrdinalIgnoreCase)
                 || second.StartsWith(first, StringComparison.OrdinalIgnoreCase);
         }

@@ -69,7 +69,7 @@ namespace Teltalor
             BuildUi();
 
             if (list != null && list.Error == null) ShowList(list);
-            else LoadAsync();
+            else HandleCreated += (s, e) => LoadAsync(); // BeginInvoke needs the handle
         }
 
         private void BuildUi()

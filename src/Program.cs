@@ -44,7 +44,11 @@ namespace Teltalor
                 setUp = true;
             }
             ExplorerIntegration.BrandFolderIcon(Settings.SyncFolder);
+            // BrandFolderIcon rewrites desktop.ini; the folder's login mark is put back.
+            FolderOwner.Claim(Settings.SyncFolder, Settings.FolderAccount);
             ExplorerIntegration.PinToQuickAccess(Settings.SyncFolder);
+            // A Cloud Files registration on a folder that files on demand never used is a v2.0.x leftover.
+            if (!Settings.OnDemandEver) CfClean.Unregister(Settings.SyncFolder);
 
             TrayContext tray = new TrayContext(justUpdated);
             if (setUp) tray.ShowWindow();

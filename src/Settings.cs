@@ -253,7 +253,7 @@ namespace Teltalor
                 string file = AppPaths.SettingsFile;
                 string temp = file + ".tmp";
                 Directory.CreateDirectory(AppPaths.DataDir);
-                File.WriteAllLines(temp, lines.ToArray(), Encoding.UTF8);
+                File.WriteAllLines(temp, lines.ToArray(), new UTF8Encoding(false));
                 if (File.Exists(file)) File.Replace(temp, file, null);
                 else File.Move(temp, file);
             }

@@ -17,8 +17,9 @@ namespace Teltalor
         /// </summary>
         private static readonly string[] Kinds = { ".path1.lst", ".path2.lst", ".path1.lst-old", ".path2.lst-old" };
 
-        /// <summary>The prefix the listings are carried over to.</summary>
-        internal static string FollowPrefix = "local_____";
+        /// <summary>The prefix the listings are carried over to: the engine's name for a followed
+        /// local side puts "local:" before the path, "local_____" on Windows, "local__" before "/tmp/...".</summary>
+        internal static string FollowPrefix = Path.DirectorySeparatorChar == '\\' ? "local_____" : "local__";
 
         public class Entry
         {

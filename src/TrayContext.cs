@@ -1262,6 +1262,7 @@ namespace Teltalor
                     // A PC on "don't sync" does not go green just because its
                     // sync folder happens to be current.
                     SetState(Settings.Paused ? TrayState.Paused : TrayState.UpToDate);
+                    var moved = _lastActivity;   // RecordActivity clears it; the sound below reads it
                     RecordActivity(true);
                     // Report any drive copies kept, and whether this PC is getting full.
                     ReportKept();
@@ -1269,7 +1270,7 @@ namespace Teltalor
                     // A sync that changed something plays a sound.
                     try
                     {
-                        var act = _lastActivity;
+                        var act = moved;
                         if (act != null && act.DownloadedCount + act.UploadedCount
                             + act.DeletedHere + act.DeletedThere > 0) Sounds.Play(Sounds.Cue.Done);
                     }
@@ -1775,13 +1776,13 @@ namespace Teltalor
         {
             if (string.IsNullOrEmpty(fullPath)) return;
             // An example: with root C:\F, the path C:\F\a\b.txt gives the relative path a\b.txt. A
-            // path such as C:\Fx\y.txt fails the check because the backslash is required after the
+            // path such as C:\Fx\y.txt fails the check because the separator is required after the
             // root.
-            string syncRoot = Settings.SyncFolder.TrimEnd('\\');
+            string syncRoot = Settings.SyncFolder.TrimEnd(Path.DirectorySeparatorChar);
             string full;
             try { full = Path.GetFullPath(fullPath); }
             catch (Exception) { return; }
-            if (!full.StartsWith(syncRoot + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!full.StartsWith(syncRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 Balloon("Not a Teltalor file", "Only files inside your Teltalor folder can be shared.", ToolTipIcon.Warning);
                 return;
@@ -1792,7 +1793,7 @@ namespace Teltalor
                 return;
             }
             if (!File.Exists(full)) return;
-            string relative = full.Substring(syncRoot.Length).TrimStart('\\');
+            string relative = full.Substring(syncRoot.Length).TrimStart(Path.DirectorySeparatorChar);
             SetStatus("Creating your shareable link…");
             ShowWindow();
             new Thread(() => DoShareWork(full, relative)) { IsBackground = true }.Start();

@@ -97,5 +97,37 @@ namespace Teltalor.Tests
                 try { Directory.Delete(root, true); } catch (Exception) { }
             }
         }
+
+        // The program's side of a stop for room: the tray's sync is stopped, a "nearly full" card
+        // and notice, and Try again now syncs once there is room.
+        [Fact]
+        public void ASyncStoppedForRoomShowsNearlyFullUntilThereIsRoomAgain()
+        {
+            using (var rig = new SyncRig(3600, "a.txt"))
+            {
+                for (int i = 0; i < 40; i++) rig.OnDrive("Many/f" + i + ".txt");
+                string many = Path.Combine(rig.Local, "Many");
+                bool full = true;
+                // The disk fills up as the files arrive.
+                Room.FreeOverride = () => full && Directory.Exists(many) && Directory.GetFiles(many).Length > 2
+                    ? Room.Stop() - 1 : Room.Comfort() + 1024 * MB;
+                TrayContext tray = rig.StartTray();
+                try
+                {
+                    tray.SyncNowPublic();
+                    Assert.True(rig.PumpUntil(() => tray.Snapshot().State == TrayState.Problem, 90));
+                    Assert.Equal("Make room", tray.Snapshot().RetryText);
+                    Assert.Contains(Toast.Recorded, t => t.Contains("This PC is nearly full"));
+                    Assert.True(Directory.GetFiles(many).Length < 40);
+                    Assert.Empty(Directory.GetFiles(many, "*.partial"));
+
+                    full = false;
+                    tray.SyncNowPublic();
+                    Assert.True(rig.PumpUntil(() => tray.Snapshot().State == TrayState.UpToDate, 90));
+                    Assert.Equal(40, Directory.GetFiles(many).Length);
+                }
+                finally { Room.FreeOverride = null; SyncRig.Quit(tray); }
+            }
+        }
     }
 }
