@@ -16,5 +16,5 @@ SRC
     printf 'Package: *\nPin: release n=sid\nPin-Priority: 100\n' > /etc/apt/preferences.d/sid-low
 fi
 apt-get update -q
-apt-get install -y -q mono-devel xvfb xauth libgdiplus
+apt-get install -y -q mono-devel xvfb xauth libgdiplus xdg-utils
 apt-get install -y -q -t sid rclone

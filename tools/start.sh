@@ -23,9 +23,11 @@ trap 'kill $server 2>/dev/null' EXIT
 data=${TELTALOR_TEST_DATA_DIR:-${XDG_DATA_HOME:-$HOME/.local/share}/Teltalor}
 mkdir -p "$data"
 touch "$data/settings.txt"
-sed -i '/^server_url=/d' "$data/settings.txt"
+sed -i '/server_url=/d' "$data/settings.txt"
 echo "server_url=http://127.0.0.1:$port/webdav" >> "$data/settings.txt"
 
+# Notepad and File Explorer are Windows programs; their stand-ins hand on to xdg-open.
+export PATH="$top/stubs/bin:$PATH"
 export MONO_IOMAP=all
 if [ -n "$DISPLAY" ]; then
     mono "$top/src/bin/Debug/net48/Teltalor.exe" "$@"
