@@ -2094,7 +2094,7 @@ namespace Teltalor
             // stays a success.
             if (exitCode != 0 && DiskFull(low)) return SyncOutcome.NoRoom;
             if (exitCode != 0 && (low.Contains("must run --resync") || low.Contains("run --resync to recover")
-                || low.Contains("cannot find prior")))
+                || low.Contains("cannot find prior") || low.Contains("empty prior")))
                 return SyncOutcome.NeedsResync;
             if (exitCode == 0)
                 return low.Contains(".conflict") ? SyncOutcome.SuccessWithConflicts : SyncOutcome.Success;

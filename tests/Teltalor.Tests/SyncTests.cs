@@ -134,6 +134,21 @@ namespace Teltalor.Tests
         }
 
         [Fact]
+        public void AnEmptyDriveAndFolderAreRebuiltRatherThanRetriedForEver()
+        {
+            using (var rig = new SyncRig(3600))
+            {
+                Assert.Equal(SyncOutcome.Success, rig.Sync(true));
+                // The engine will not go on from an empty listing, even with --resilient.
+                Assert.Equal(SyncOutcome.NeedsResync, rig.Sync(false));
+                rig.Here("first.txt");
+                Assert.Equal(SyncOutcome.Success, rig.Sync(true));
+                Assert.Equal(SyncOutcome.Success, rig.Sync(false));
+                Assert.True(File.Exists(Path.Combine(rig.Server.UserDir, "first.txt")));
+            }
+        }
+
+        [Fact]
         public void EveryEngineRunIsLoggedWithoutThePassword()
         {
             using (var rig = new SyncRig(3600))
