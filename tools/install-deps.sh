@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Installs what the build, the tests and the program need on a Debian machine:
-# Mono (runs the net48 program and tests), Xvfb (a screen for Windows Forms), libgdiplus,
+# Mono (runs the net48 program and tests), Xvfb (a screen for Windows Forms), libgdiplus, xdg-utils,
 # and the engine, rclone 1.67 or later, from Debian's unstable suite at low priority.
 set -e
 export DEBIAN_FRONTEND=noninteractive
