@@ -142,8 +142,8 @@ namespace Teltalor
                 // cmd waits for the installer (silent, no reboot, its own log), then starts
                 // Teltalor with Arg - the new version, or the old one if the install failed, which
                 // then reports it. This process quits as soon as the installer has started.
-                string line = "start \"\" /wait " + Quote(path) + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /LOG=" + Quote(log)
-                              + " & start \"\" " + Quote(Application.ExecutablePath) + " " + Arg;
+                string line = "start \"\" /wait " + Engine.Quote(path) + " /VERYSILENT /SUPPRESSMSGBOXES /NORESTART /LOG=" + Engine.Quote(log)
+                              + " & start \"\" " + Engine.Quote(Application.ExecutablePath) + " " + Arg;
                 ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "cmd.exe"),
                                                             "/s /c \"" + line + "\"");
                 psi.UseShellExecute = false;
@@ -163,11 +163,6 @@ namespace Teltalor
                 fail = e.Message;
                 return false;
             }
-        }
-
-        static string Quote(string s)
-        {
-            return "\"" + s + "\"";
         }
 
         static HttpWebRequest Request(Uri url)
