@@ -769,6 +769,8 @@ namespace Teltalor
 
             // The files this PC had before, so what came down can be told apart.
             List<string> nonDrive = ListFilesRelative(local);
+            // What this sync's earlier repairs already set aside there, and counted.
+            List<string> asideBefore = ListFilesRelative(setAside);
 
             string output;
             int code = Engine.RunWatched(
@@ -786,7 +788,8 @@ namespace Teltalor
             if (Directory.Exists(setAside))
             {
                 report.SetAsideFolder = Path.Combine(SetAsideRoot, stamp);
-                foreach (string f in ListFilesRelative(setAside)) report.SetAside.Add(relative + "/" + f);
+                foreach (string f in ListFilesRelative(setAside))
+                    if (!asideBefore.Contains(f)) report.SetAside.Add(relative + "/" + f);
             }
             foreach (string f in ListFilesRelative(local))
             {

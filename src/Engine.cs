@@ -476,7 +476,7 @@ namespace Teltalor
                     if (IsActivity(e.Data, counters)) lastActivity[0] = DateTime.UtcNow.Ticks;
                 }
                 if (logOutput) AppendLog(e.Data);
-                if (onProgress != null && ParseProgressLine(e.Data, progress)) onProgress(progress);
+                if (onProgress != null && ParseProgressLine(AnsiCodes.Replace(e.Data, ""), progress)) onProgress(progress);
                 SyncActivity observer = Observer;
                 // The observer is read once into a local because it is volatile and can be set to
                 // null between the check and the call. It is fed only for runs that report

@@ -287,7 +287,6 @@ namespace Teltalor
 
                     Settings.ServerUrl = server;
                     Settings.User = user;
-                    Settings.SyncFolder = folder;
                     // An empty password field means the saved obscured password stays as it is.
                     if (pass.Length > 0)
                     {
@@ -301,7 +300,7 @@ namespace Teltalor
                         Settings.PassObscured = hidden;
                     }
                     // Saved before TestConnection, which reads these settings; a failed test
-                    // therefore leaves the new details saved.
+                    // therefore leaves the new login details saved, but not the new folder.
                     Settings.Save();
                     Engine.WriteFiltersFile();
 
@@ -327,6 +326,9 @@ namespace Teltalor
                         }
                     }
 
+                    // The folder changes only now, so a failed sign-in leaves the old one in
+                    // use and another login's folder is never taken for this one's.
+                    Settings.SyncFolder = folder;
                     // A different login must not open the previous one's state as its own.
                     if (newLogin || _firstRun) FolderOwner.ForgetSyncRecords();
 

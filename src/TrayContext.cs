@@ -1516,6 +1516,11 @@ namespace Teltalor
             {
                 StartSync(true, false, true);
             }
+            else
+            {
+                EnterAttention(why, when, output, ProblemKind.Generic);
+                SetStatus("Needs attention (" + when + ")");
+            }
         }
 
         /// <summary>
@@ -1714,7 +1719,9 @@ namespace Teltalor
                 // Only http and https URLs reach the shell. Anything else is dropped without a
                 // message.
                 if (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps) return;
-                Process.Start(uri.AbsoluteUri);
+                // Where the shell cannot open an address itself, Explorer opens it in the browser.
+                try { Process.Start(uri.AbsoluteUri); }
+                catch (Exception) { Process.Start("explorer.exe", Engine.Quote(uri.AbsoluteUri)); }
             }
             catch (Exception) { }
         }

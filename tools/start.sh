@@ -3,6 +3,8 @@
 # it, under Xvfb unless a display is set. The stand-in's folder and its one login are kept in
 # $TELTALOR_DRIVE (default ~/teltalor-drive); sign in through the wizard with that login.
 set -e
+# Without a display the whole script runs under Xvfb, so a program the first one restarts keeps it.
+[ -n "$DISPLAY" ] || exec xvfb-run -a "$0" "$@"
 top=$(cd "$(dirname "$0")/.." && pwd)
 drive=${TELTALOR_DRIVE:-$HOME/teltalor-drive}
 port=${TELTALOR_PORT:-8080}
@@ -29,8 +31,20 @@ echo "server_url=http://127.0.0.1:$port/webdav" >> "$data/settings.txt"
 # Notepad and File Explorer are Windows programs; their stand-ins hand on to xdg-open.
 export PATH="$top/stubs/bin:$PATH"
 export MONO_IOMAP=all
-if [ -n "$DISPLAY" ]; then
-    mono "$top/src/bin/Debug/net48/Teltalor.exe" "$@"
-else
-    xvfb-run -a mono "$top/src/bin/Debug/net48/Teltalor.exe" "$@"
-fi
+# Whether a program holds running.lock (Program.TakeTheTray locks it).
+held() {
+    inode=$(stat -c %i "$data/running.lock" 2>/dev/null || echo none)
+    awk -v i="$inode" '$6 ~ ":" i "$" { found = 1 } END { exit !found }' /proc/locks
+}
+handOn=0
+held && handOn=1
+mono "$top/src/bin/Debug/net48/Teltalor.exe" "$@" || true
+
+# A restart or an update starts the next program before this one quits: the stand-in serves
+# on while a program holds the lock, giving the next one a few seconds to take it. A start
+# that only handed its path to the running program ends at once.
+free=0
+while [ $handOn = 0 ] && [ $free -lt 5 ]; do
+    if held; then free=0; else free=$((free + 1)); fi
+    sleep 1
+done

@@ -37,7 +37,7 @@ namespace Teltalor.Tests
                     AccessGuard.Report guard;
                     AccessGuard.RunGuardedSync(false, false, null, out output, out guard);
 
-                    Assert.Contains("Shared with me/DriveA/Plans/plan.txt", guard.SetAside);
+                    Assert.Equal(new[] { "Shared with me/DriveA/Plans/plan.txt" }, guard.SetAside);
                     Assert.Equal("theirs", File.ReadAllText(Path.Combine(plans, "plan.txt")));
                     Assert.Equal("theirs", File.ReadAllText(Path.Combine(server.UserDir, "Shared with me", "DriveA", "Plans", "plan.txt")));
                     string[] aside = Directory.GetFiles(Path.Combine(root, "aside"), "plan.txt", SearchOption.AllDirectories);

@@ -131,6 +131,35 @@ namespace Teltalor.Tests
             Assert.False(File.Exists(AppPaths.FiltersFile));
         }
 
+        [Fact]
+        public void AFailedSettingsSaveKeepsTheOldFolderAndAnotherLoginsFolderIsNotAdopted()
+        {
+            Settings(true);
+            string theirs = Path.Combine(_root, "Theirs");
+            Directory.CreateDirectory(theirs);
+            File.WriteAllText(Path.Combine(theirs, "bob.txt"), "bob's");
+            FolderOwner.Claim(theirs, "bob");
+            Teltalor.Settings.FolderAccount = _server.User;
+            Teltalor.Settings.Save();
+            string folderAfterFailure = null;
+
+            DialogResult result = RunWizard(false, "wrong",
+                Press("Save", null, f => Field<TextBox>(f, "_txtFolder").Text = theirs), Press("OK"),
+                Press("Save", f => Field<Label>(f, "_lblStatus").Text.StartsWith("Could not sign in"), f =>
+                {
+                    folderAfterFailure = Teltalor.Settings.SyncFolder;
+                    Field<TextBox>(f, "_txtPass").Text = _server.Password;
+                }),
+                // The right password: the other login's files are still asked about and moved aside.
+                Press("OK"));
+
+            Assert.Equal(DialogResult.OK, result);
+            Assert.Equal(_folder, folderAfterFailure);
+            Assert.Equal(theirs, Teltalor.Settings.SyncFolder);
+            Assert.False(File.Exists(Path.Combine(theirs, "bob.txt")));
+            Assert.Single(Directory.GetDirectories(_root, "Theirs (bob, *)"));
+        }
+
         // ---- helpers ----------------------------------------------------------
 
         // settings.txt for this test's drive and folder, signed in or not yet.
@@ -148,14 +177,14 @@ namespace Teltalor.Tests
         }
 
         // One answer: when the newest open window matches, run before, then press the button.
-        private sealed class Step
+        internal sealed class Step
         {
             public string Button;
             public Func<Form, bool> When;
             public Action<Form> Before;
         }
 
-        private static Step Press(string button, Func<Form, bool> when = null, Action<Form> before = null)
+        internal static Step Press(string button, Func<Form, bool> when = null, Action<Form> before = null)
         {
             return new Step { Button = button, When = when, Before = before };
         }
@@ -178,7 +207,7 @@ namespace Teltalor.Tests
 
         // The steps are taken in order on a UI timer; a window left waiting for an answer is
         // closed after 90 s so a failure cannot hang the run.
-        private static void Answer(params Step[] steps)
+        internal static void Answer(params Step[] steps)
         {
             Queue<Step> left = new Queue<Step>(steps);
             DateTime until = DateTime.UtcNow.AddSeconds(90);

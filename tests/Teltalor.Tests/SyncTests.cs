@@ -87,6 +87,40 @@ namespace Teltalor.Tests
         }
 
         [Fact]
+        public void NoToTheRebuildQuestionLeavesTheTrayShowingTheProblem()
+        {
+            using (var rig = new SyncRig(3600, "a.txt"))
+            {
+                foreach (string f in Directory.GetFiles(AppPaths.BisyncWorkDir, "*.lst*")) File.Delete(f);
+                TrayContext tray = rig.StartTray();
+                try
+                {
+                    SetupTests.Answer(SetupTests.Press("No"));
+                    tray.SyncNowPublic();
+                    Assert.True(rig.PumpUntil(() => tray.Snapshot().State == TrayState.Problem, 60));
+                    string status = (string)typeof(TrayContext).GetField("_lastStatus", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(tray);
+                    Assert.StartsWith("Needs attention (", status);
+                }
+                finally { SyncRig.Quit(tray); }
+            }
+        }
+
+        [Fact]
+        public void ASyncReportsWhichWayAndHowManyBytes()
+        {
+            using (var rig = new SyncRig(3600, "a.txt"))
+            {
+                File.WriteAllBytes(Path.Combine(rig.Server.UserDir, "big.bin"), new byte[3 << 20]);
+                var seen = new System.Collections.Generic.List<string>();
+                string output;
+                AccessGuard.Report guard;
+                AccessGuard.RunGuardedSync(false, false, p => seen.Add(p.CurrentPhase + " " + p.TotalBytes), out output, out guard);
+                Assert.Contains("Downloading 0", seen);
+                Assert.Contains(seen, s => s.EndsWith(" " + (3 << 20)));
+            }
+        }
+
+        [Fact]
         public void ARefusedPasswordShowsSignInFailed()
         {
             using (var rig = new SyncRig(3600, "a.txt"))
