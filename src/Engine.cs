@@ -476,12 +476,15 @@ namespace Teltalor
                     if (IsActivity(e.Data, counters)) lastActivity[0] = DateTime.UtcNow.Ticks;
                 }
                 if (logOutput) AppendLog(e.Data);
-                if (onProgress != null && ParseProgressLine(AnsiCodes.Replace(e.Data, ""), progress)) onProgress(progress);
+                if (onProgress == null) return;
+                // The progress reader and the observer both read the line with colour codes removed.
+                string clean = AnsiCodes.Replace(e.Data, "");
+                if (ParseProgressLine(clean, progress)) onProgress(progress);
                 SyncActivity observer = Observer;
                 // The observer is read once into a local because it is volatile and can be set to
                 // null between the check and the call. It is fed only for runs that report
                 // progress, with colour codes removed.
-                if (observer != null && onProgress != null) observer.Feed(AnsiCodes.Replace(e.Data, ""));
+                if (observer != null) observer.Feed(clean);
             };
 
             try
