@@ -1014,15 +1014,15 @@ namespace Teltalor
             try
             {
                 // Which way the transfer is going, so the panel can say "Downloading"
-                // or "Uploading" rather than a bare percentage.
-                if (line.IndexOf("to Path1", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    line.IndexOf("- Path1", StringComparison.OrdinalIgnoreCase) >= 0)
+                // or "Uploading" rather than a bare percentage. It is the side after "to"
+                // ("to Path1", "to - Path1"); a line's leading "- Path1" only says where a
+                // change was seen.
+                if (Regex.IsMatch(line, @"to\s+(-\s*)?Path1", RegexOptions.IgnoreCase))
                 {
                     p.CurrentPhase = SyncProgress.Phase.Downloading;
                     return true;
                 }
-                if (line.IndexOf("to Path2", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    line.IndexOf("- Path2", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (Regex.IsMatch(line, @"to\s+(-\s*)?Path2", RegexOptions.IgnoreCase))
                 {
                     p.CurrentPhase = SyncProgress.Phase.Uploading;
                     return true;

@@ -270,21 +270,7 @@ namespace Teltalor
             {
                 try
                 {
-                    // Moving to a different folder: the old one has to be let go first.
-                    if (!_firstRun && !string.IsNullOrEmpty(Settings.SyncFolder) &&
-                        !FolderOwner.SamePath(Settings.SyncFolder, folder))
-                    {
-                        // Must succeed before the new folder is written into Settings; on failure
-                        // nothing has changed yet, so pressing Connect again starts over cleanly.
-                        string holdUp = OnDemandHost.BeforeFolderGoes();
-                        if (holdUp != null)
-                        {
-                            Finish(false, "The Teltalor folder could not be moved yet: " + holdUp +
-                                ". Close anything open from it, then press Connect again.");
-                            return;
-                        }
-                    }
-
+                    string oldServer = Settings.ServerUrl, oldPass = Settings.PassObscured;
                     Settings.ServerUrl = server;
                     Settings.User = user;
                     // An empty password field means the saved obscured password stays as it is.
@@ -300,16 +286,37 @@ namespace Teltalor
                         Settings.PassObscured = hidden;
                     }
                     // Saved before TestConnection, which reads these settings; a failed test
-                    // therefore leaves the new login details saved, but not the new folder.
+                    // puts the earlier login details back, so it changes nothing.
                     Settings.Save();
                     Engine.WriteFiltersFile();
 
                     string error;
                     if (!Engine.TestConnection(out error))
                     {
+                        Settings.ServerUrl = oldServer;
+                        Settings.User = previous;
+                        Settings.PassObscured = oldPass;
+                        Settings.Save();
                         Finish(false, "Could not sign in. Check the address, username and " +
                             "password.");
                         return;
+                    }
+
+                    // Moving to a different folder: the old one has to be let go first, once the
+                    // login is known to work.
+                    if (!_firstRun && !string.IsNullOrEmpty(Settings.SyncFolder) &&
+                        !FolderOwner.SamePath(Settings.SyncFolder, folder))
+                    {
+                        // Must succeed before the new folder is written into Settings; on failure
+                        // the folder has not changed yet, so pressing Connect again starts over
+                        // cleanly.
+                        string holdUp = OnDemandHost.BeforeFolderGoes();
+                        if (holdUp != null)
+                        {
+                            Finish(false, "The Teltalor folder could not be moved yet: " + holdUp +
+                                ". Close anything open from it, then press Connect again.");
+                            return;
+                        }
                     }
 
                     // Moved only after the login works, so a wrong password never shifts the other

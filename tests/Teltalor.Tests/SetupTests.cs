@@ -132,7 +132,7 @@ namespace Teltalor.Tests
         }
 
         [Fact]
-        public void AFailedSettingsSaveKeepsTheOldFolderAndAnotherLoginsFolderIsNotAdopted()
+        public void AFailedSettingsSaveKeepsTheOldFolderAndPasswordAndAnotherLoginsFolderIsNotAdopted()
         {
             Settings(true);
             string theirs = Path.Combine(_root, "Theirs");
@@ -141,13 +141,15 @@ namespace Teltalor.Tests
             FolderOwner.Claim(theirs, "bob");
             Teltalor.Settings.FolderAccount = _server.User;
             Teltalor.Settings.Save();
-            string folderAfterFailure = null;
+            string saved = "pass=" + Teltalor.Settings.PassObscured;
+            string folderAfterFailure = null, settingsAfterFailure = null;
 
             DialogResult result = RunWizard(false, "wrong",
                 Press("Save", null, f => Field<TextBox>(f, "_txtFolder").Text = theirs), Press("OK"),
                 Press("Save", f => Field<Label>(f, "_lblStatus").Text.StartsWith("Could not sign in"), f =>
                 {
                     folderAfterFailure = Teltalor.Settings.SyncFolder;
+                    settingsAfterFailure = File.ReadAllText(AppPaths.SettingsFile);
                     Field<TextBox>(f, "_txtPass").Text = _server.Password;
                 }),
                 // The right password: the other login's files are still asked about and moved aside.
@@ -155,6 +157,8 @@ namespace Teltalor.Tests
 
             Assert.Equal(DialogResult.OK, result);
             Assert.Equal(_folder, folderAfterFailure);
+            // The wrong password was not kept: the saved one still signs in.
+            Assert.Contains(saved, settingsAfterFailure);
             Assert.Equal(theirs, Teltalor.Settings.SyncFolder);
             Assert.False(File.Exists(Path.Combine(theirs, "bob.txt")));
             Assert.Single(Directory.GetDirectories(_root, "Theirs (bob, *)"));

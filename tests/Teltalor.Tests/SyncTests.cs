@@ -117,6 +117,13 @@ namespace Teltalor.Tests
                 AccessGuard.RunGuardedSync(false, false, p => seen.Add(p.CurrentPhase + " " + p.TotalBytes), out output, out guard);
                 Assert.Contains("Downloading 0", seen);
                 Assert.Contains(seen, s => s.EndsWith(" " + (3 << 20)));
+
+                // A sync that only sends files says Uploading, never Downloading.
+                File.WriteAllBytes(Path.Combine(rig.Local, "up.bin"), new byte[1 << 20]);
+                seen.Clear();
+                AccessGuard.RunGuardedSync(false, false, p => seen.Add(p.CurrentPhase + " " + p.TotalBytes), out output, out guard);
+                Assert.Contains(seen, s => s.StartsWith("Uploading"));
+                Assert.DoesNotContain(seen, s => s.StartsWith("Downloading"));
             }
         }
 
