@@ -112,16 +112,17 @@ namespace Teltalor.Tests
             {
                 File.WriteAllBytes(Path.Combine(rig.Server.UserDir, "big.bin"), new byte[3 << 20]);
                 var seen = new System.Collections.Generic.List<string>();
+                Engine.ProgressHandler record = p => seen.Add(p.CurrentPhase + " " + p.TotalBytes);
                 string output;
                 AccessGuard.Report guard;
-                AccessGuard.RunGuardedSync(false, false, p => seen.Add(p.CurrentPhase + " " + p.TotalBytes), out output, out guard);
+                AccessGuard.RunGuardedSync(false, false, record, out output, out guard);
                 Assert.Contains("Downloading 0", seen);
                 Assert.Contains(seen, s => s.EndsWith(" " + (3 << 20)));
 
                 // A sync that only sends files says Uploading, never Downloading.
                 File.WriteAllBytes(Path.Combine(rig.Local, "up.bin"), new byte[1 << 20]);
                 seen.Clear();
-                AccessGuard.RunGuardedSync(false, false, p => seen.Add(p.CurrentPhase + " " + p.TotalBytes), out output, out guard);
+                AccessGuard.RunGuardedSync(false, false, record, out output, out guard);
                 Assert.Contains(seen, s => s.StartsWith("Uploading"));
                 Assert.DoesNotContain(seen, s => s.StartsWith("Downloading"));
             }
