@@ -220,13 +220,14 @@ namespace Teltalor.Tests
             {
                 Form top = null;
                 foreach (Form f in Application.OpenForms) if (f.Visible) top = f;
-                if (top == null) return;
+                // Done or out of time, it stops at once, so it never closes a later test's window.
                 if (left.Count == 0 || DateTime.UtcNow > until)
                 {
-                    if (DateTime.UtcNow > until) { t.Stop(); top.Close(); }
-                    if (left.Count == 0) t.Stop();
+                    t.Stop();
+                    if (left.Count > 0 && top != null) top.Close();
                     return;
                 }
+                if (top == null) return;
                 Step s = left.Peek();
                 Button b = FindButton(top, s.Button);
                 if (b == null || (s.When != null && !s.When(top))) return;
