@@ -65,7 +65,7 @@ namespace Teltalor.Tests
     /// Dispose kills every start and deletes them.</summary>
     internal sealed class TrayRun : IDisposable
     {
-        public readonly string Root = Path.Combine(Path.GetTempPath(), "teltalor-tray-" + Guid.NewGuid().ToString("N"));
+        public readonly string Root = Path.Combine(Path.GetTempPath(), "tray-" + Guid.NewGuid().ToString("N").Substring(0, 8));
         public string Data { get { return Path.Combine(Root, "data"); } }
         public string Folder { get { return Path.Combine(Root, "Teltalor"); } }
         public string Log { get { return Path.Combine(Data, "logs", "sync.log"); } }
