@@ -558,8 +558,8 @@ namespace Teltalor
             if (localFile || localDir)
             {
                 // The local copy goes aside before the copy-down, so the drive's version never
-                // overwrites it in place.
-                SetAsideItem(relative, stamp, report);
+                // overwrites it in place; while it is still there, nothing is copied down.
+                if (!SetAsideItem(relative, stamp, report) && (File.Exists(local) || Directory.Exists(local))) return;
             }
             if (remote)
             {

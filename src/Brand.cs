@@ -24,6 +24,7 @@ namespace Teltalor
             {
                 Font f = new Font(preferred, size, style);
                 if (f.Name == preferred) return f;
+                f.Dispose();
             }
             catch (System.Exception) { }
             return new Font("Segoe UI", size, style);

@@ -299,7 +299,7 @@ namespace Teltalor {
 		}
 
 		private static void OnLocalRenamed(object sender, RenamedEventArgs e) {
-			if (Ignorable(e.Name)) KeepWholeMaybe(e.FullPath);
+			if (Ignorable(e.Name)) { KeepWholeMaybe(e.FullPath); return; }
 			// A move the app itself is making on either side is not a reason to check.
 			if (OwnWork.Busy(e.FullPath) || OwnWork.Busy(e.OldFullPath)) return;
 			NewFolderMaybe(e.FullPath);
@@ -536,7 +536,7 @@ namespace Teltalor {
 				// Edits seen during a sync trigger one more sync, unless this run moved nothing
 				// and an earlier background run in the streak also moved nothing. In that case the
 				// edits are taken as the app's own work.
-				bool again = _changedDuringSync && (movedSomething || _quietBackgroundRuns < 1);
+				bool again = _changedDuringSync && (movedSomething || _quietBackgroundRuns < (_runBackground ? 2 : 1));
 				if (_changedDuringSync && !again) {
 					Engine.LogLine("v3.0.2: this sync moved nothing and nor did the one before it, and the drive says nothing has changed, so what stirred while it ran was this app's own work. No more syncing until something really changes." + (_duringSyncNames.Count > 0 ? " Seen: " + string.Join(", ", _duringSyncNames.ToArray()) + "." : ""));
 				}

@@ -85,7 +85,7 @@ namespace Teltalor
                 // An exit code of zero or any authentication refusal counts as an answer; the
                 // refusal shows the server is there even though the key was turned away.
                 bool ok = code == 0
-                    || text.IndexOf("401", StringComparison.Ordinal) >= 0
+                    || text.IndexOf(": 401 ", StringComparison.Ordinal) >= 0
                     || text.IndexOf("Unauthorized", StringComparison.OrdinalIgnoreCase) >= 0
                     || text.IndexOf("Authentication required", StringComparison.OrdinalIgnoreCase) >= 0;
                 said = ok ? "the drive answered straight away" : "the drive did not answer";

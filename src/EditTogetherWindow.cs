@@ -202,7 +202,7 @@ namespace Teltalor
                 {
                     // With motion off, a fixed moment after the tick and before the flight is
                     // drawn.
-                    Draw(e.Graphics, ClientSize, Motion.Enabled ? Motion.Now : 6.2);
+                    Draw(e.Graphics, ClientSize, Motion.Enabled ? Motion.Now : 7.7);
                 }
                 catch (Exception) { }
             }

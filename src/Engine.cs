@@ -398,8 +398,8 @@ namespace Teltalor
         {
             if (s == null) s = "";
             // Inner quotes are escaped to match SplitArguments. Example: a"b gives "a\"b"; null
-            // gives "".
-            return "\"" + s.Replace("\"", "\\\"") + "\"";
+            // gives "". Backslashes before a quote or the end are doubled, so a\ gives "a\\".
+            return "\"" + Regex.Replace(s, "(\\\\+)(?=\"|\\z)", "$1$1").Replace("\"", "\\\"") + "\"";
         }
 
         public delegate void ProgressHandler(SyncProgress progress);
@@ -1251,11 +1251,13 @@ namespace Teltalor
                     bool alive;
                     try
                     {
-                        Process p = Process.GetProcessById(pid);
-                        // A reused PID that belongs to another program counts as dead, so its lock
-                        // is released.
-                        alive = !p.HasExited
-                            && p.ProcessName.IndexOf("teltalor-engine", StringComparison.OrdinalIgnoreCase) >= 0;
+                        using (Process p = Process.GetProcessById(pid))
+                        {
+                            // A reused PID that belongs to another program counts as dead, so its
+                            // lock is released.
+                            alive = !p.HasExited
+                                && p.ProcessName.IndexOf("teltalor-engine", StringComparison.OrdinalIgnoreCase) >= 0;
+                        }
                     }
                     catch (Exception) { alive = false; }
                     if (alive) continue;

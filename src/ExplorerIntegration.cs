@@ -32,8 +32,8 @@ namespace Teltalor
                 // run that found no matching verb is retried on the next call.
                 if (string.Equals(Settings.PinnedFolder, desired, StringComparison.OrdinalIgnoreCase)) return; // already pinned for this version
 
-                // If version changed, unpin the old one first so we don't leave stale entries
-                if (Settings.PinnedFolder.Length > 0) UnpinFromQuickAccess(folder);
+                // If version or folder changed, unpin the old one first so we don't leave stale entries
+                if (Settings.PinnedFolder.Length > 0) UnpinFromQuickAccess(Settings.PinnedFolder.Split('|')[0]);
 
                 // If Shell.Application is not registered, the method returns without changing
                 // anything.
@@ -62,9 +62,10 @@ namespace Teltalor
                     if (string.IsNullOrEmpty(name)) continue;
                     // Strip the & accelerator before comparing
                     string clean = name.Replace("&", "");
-                    // Match "Quick access" and the "Pin to Quick" fallback
-                    if (clean.IndexOf("Quick access", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                        clean.IndexOf("Pin to Quick", StringComparison.OrdinalIgnoreCase) >= 0)
+                    // Match "Quick access" and the "Pin to Quick" fallback, never the unpin verb
+                    if (clean.IndexOf("Unpin", StringComparison.OrdinalIgnoreCase) < 0 &&
+                        (clean.IndexOf("Quick access", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                        clean.IndexOf("Pin to Quick", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         // Only the first verb whose name matches is run; the return below stops
                         // the search so no second verb is invoked.

@@ -195,9 +195,9 @@ namespace Teltalor
             try
             {
                 if (string.IsNullOrEmpty(folder)) return true;
-                // The trailing separator is trimmed first so "C:\Users\x\" and "C:\Users\x" both
-                // compare as one path.
-                string full = Path.GetFullPath(folder.TrimEnd('\\', '/'));
+                // The trailing separator is trimmed from the full path so "C:\Users\x\" and
+                // "C:\Users\x" both compare as one path, and "C:\" stays the root rather than "C:".
+                string full = Path.GetFullPath(folder).TrimEnd('\\', '/');
                 if (string.IsNullOrEmpty(Path.GetFileName(full))) return true;    // a drive root, e.g. "C:\"
                 var guarded = new List<string>();
 
@@ -364,8 +364,8 @@ namespace Teltalor
             try
             {
                 if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
-                string pa = Path.GetFullPath(a.TrimEnd('\\', '/'));
-                string pb = Path.GetFullPath(b.TrimEnd('\\', '/'));
+                string pa = Path.GetFullPath(a).TrimEnd('\\', '/');
+                string pb = Path.GetFullPath(b).TrimEnd('\\', '/');
                 // Ordinal ignore-case suits Windows paths. Different spellings of one place, such
                 // as a short 8.3 name, still count as different.
                 return string.Equals(pa, pb, StringComparison.OrdinalIgnoreCase);

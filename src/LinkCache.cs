@@ -32,7 +32,7 @@ namespace Teltalor
                         int tab = line.IndexOf('\t');
                         // The key is matched case-insensitively, so "Docs/a.txt" and "docs/A.TXT"
                         // share one link.
-                        if (tab > 0 && string.Equals(line.Substring(0, tab), key, StringComparison.OrdinalIgnoreCase))
+                        if (tab >= 0 && string.Equals(line.Substring(0, tab), key, StringComparison.OrdinalIgnoreCase))
                         {
                             return line.Substring(tab + 1);
                         }
@@ -60,7 +60,7 @@ namespace Teltalor
                         foreach (string line in File.ReadAllLines(CacheFile, Encoding.UTF8))
                         {
                             int tab = line.IndexOf('\t');
-                            if (tab <= 0) continue;
+                            if (tab < 0) continue;
                             if (string.Equals(line.Substring(0, tab), key, StringComparison.OrdinalIgnoreCase)) continue;
                             kept.Add(line);
                         }

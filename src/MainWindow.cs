@@ -78,7 +78,6 @@ namespace Teltalor
         public MainWindow(IStatusHost tray)
         {
             _tray = tray;
-            BuildUi();
 
             // Refreshes once a second, but only while the window is visible.
             _tick = new System.Windows.Forms.Timer { Interval = 1000 };
@@ -88,6 +87,8 @@ namespace Teltalor
             // flashes.
             _anim = new System.Windows.Forms.Timer { Interval = 33 };
             _anim.Tick += (s, e) => Frame();
+            // Built once both timers exist, since BuildUi's first refresh reads them.
+            BuildUi();
 
             // Both timers run only while the window is shown, and it refreshes at once on showing
             // so it never opens with stale words.

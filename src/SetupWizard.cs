@@ -139,6 +139,12 @@ namespace Teltalor
 
             AcceptButton = _btnGo;
             CancelButton = _btnCancel;
+            // The close box is held off while busy too, as Cancel is; a finished sign-in still
+            // closes with OK.
+            FormClosing += delegate(object s, FormClosingEventArgs e)
+            {
+                if (e.CloseReason == CloseReason.UserClosing && !_btnCancel.Enabled && DialogResult != DialogResult.OK) e.Cancel = true;
+            };
         }
 
         /// <summary>

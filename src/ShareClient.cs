@@ -57,7 +57,7 @@ namespace Teltalor
                 Match okm = Regex.Match(json, "\"ok\"\\s*:\\s*(true|false)", RegexOptions.IgnoreCase);
                 if (okm.Success && okm.Groups[1].Value.ToLowerInvariant() == "false")
                 {
-                    Match em = Regex.Match(json, "\"error\"\\s*:\\s*\"(.*?)\"");
+                    Match em = Regex.Match(json, "\"error\"\\s*:\\s*\"((?:\\\\.|[^\"\\\\])*)\"");
                     // Only the escaped slash and quote are undone; other JSON escapes stay as
                     // sent.
                     result.Error = em.Success ? em.Groups[1].Value.Replace("\\/", "/").Replace("\\\"", "\"")

@@ -406,7 +406,7 @@ namespace Teltalor
             bool byteLive = p != null && p.TotalBytes > 0 &&
                             (p.CurrentPhase == SyncProgress.Phase.Downloading || p.CurrentPhase == SyncProgress.Phase.Uploading);
             v.Percent = byteLive ? Math.Max(3, p.Percent)
-                : counted ? Math.Max(3, m.Done * 100 / Math.Max(1, m.Planned))
+                : counted ? Math.Max(3, Math.Min(100, m.Done * 100 / Math.Max(1, m.Planned)))
                 : 6;
 
             if (counted)

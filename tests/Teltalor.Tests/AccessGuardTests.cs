@@ -42,6 +42,14 @@ namespace Teltalor.Tests
                     Assert.Equal("theirs", File.ReadAllText(Path.Combine(server.UserDir, "Shared with me", "DriveA", "Plans", "plan.txt")));
                     string[] aside = Directory.GetFiles(Path.Combine(root, "aside"), "plan.txt", SearchOption.AllDirectories);
                     Assert.Equal("mine", File.ReadAllText(Assert.Single(aside)));
+
+                    // While this PC's copy cannot be moved aside, the drive's is not copied over it.
+                    Assert.Equal(SyncOutcome.Success, Engine.RunSync(true, false, out output));
+                    File.WriteAllText(Path.Combine(plans, "plan.txt"), "mine again");
+                    File.WriteAllText(Path.Combine(root, "blocked"), "");
+                    Environment.SetEnvironmentVariable("TELTALOR_TEST_ASIDE_DIR", Path.Combine(root, "blocked"));
+                    AccessGuard.RunGuardedSync(false, false, null, out output, out guard);
+                    Assert.Equal("mine again", File.ReadAllText(Path.Combine(plans, "plan.txt")));
                 }
             }
             finally

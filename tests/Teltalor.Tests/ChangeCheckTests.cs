@@ -45,6 +45,19 @@ namespace Teltalor.Tests
                 ChangeCheck.SimulateWatcherErrorForTests();
                 Assert.Equal(CheckDecision.Sync, Check());
                 Assert.False(ChangeCheck.WatcherBroken);
+
+                // An edit here while a drive-driven sync runs still gets a sync of its own, even
+                // when that sync moved nothing.
+                SyncOnce(rig);
+                rig.OnDrive("Docs/c.txt");
+                CheckDecision d;
+                ChangeCheck.SyncStarting(ChangeCheck.BeforeSync(true, out d));
+                Assert.Equal(CheckDecision.Sync, d);
+                rig.Here("Docs/during.txt");
+                until = DateTime.UtcNow.AddSeconds(10);
+                while (!ChangeCheck.Pending && DateTime.UtcNow < until) Thread.Sleep(100);
+                ChangeCheck.SyncEnded(true, false);
+                Assert.True(ChangeCheck.Pending);
             }
         }
 

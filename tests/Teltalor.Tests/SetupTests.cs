@@ -58,6 +58,9 @@ namespace Teltalor.Tests
                     status = Field<Label>(f, "_lblStatus").Text;
                     leftAlone = File.Exists(Path.Combine(_folder, "earlier.txt"));
                     Field<TextBox>(f, "_txtPass").Text = _server.Password;
+                    // The close box, pressed while signing in, is held off as Cancel is.
+                    Label busy = Field<Label>(f, "_lblStatus");
+                    busy.TextChanged += (s, e) => { if (busy.Text.StartsWith("Connecting")) f.BeginInvoke((MethodInvoker)f.Close); };
                 }),
                 Press("OK"), Press("Start syncing"));
 
