@@ -530,13 +530,13 @@ namespace Teltalor {
 		public static void SyncEnded(bool success, bool movedSomething) {
 			lock (_gate) {
 				_syncRunning = false;
-				// Counts background runs in a row that moved nothing. Any run that moved something
-				// resets the count.
-				if (movedSomething) _quietBackgroundRuns = 0; else if (_runBackground) _quietBackgroundRuns++;
 				// Edits seen during a sync trigger one more sync, unless this run moved nothing
 				// and an earlier background run in the streak also moved nothing. In that case the
 				// edits are taken as the app's own work.
-				bool again = _changedDuringSync && (movedSomething || _quietBackgroundRuns < (_runBackground ? 2 : 1));
+				bool again = _changedDuringSync && (movedSomething || _quietBackgroundRuns < 1);
+				// Counts background runs in a row that moved nothing, this one included only after
+				// the decision above. Any run that moved something resets the count.
+				if (movedSomething) _quietBackgroundRuns = 0; else if (_runBackground) _quietBackgroundRuns++;
 				if (_changedDuringSync && !again) {
 					Engine.LogLine("v3.0.2: this sync moved nothing and nor did the one before it, and the drive says nothing has changed, so what stirred while it ran was this app's own work. No more syncing until something really changes." + (_duringSyncNames.Count > 0 ? " Seen: " + string.Join(", ", _duringSyncNames.ToArray()) + "." : ""));
 				}
